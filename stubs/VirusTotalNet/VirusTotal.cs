@@ -13,7 +13,7 @@ namespace VirusTotalNet
 {
     public class VirusTotal : IDisposable
     {
-        public const string EngineName = "StandInMarkerScan";
+        const string EngineName = "StandInMarkerScan";
         static readonly byte[] Marker = Encoding.ASCII.GetBytes("EICAR-STANDARD-ANTIVIRUS-TEST-FILE");
 
         public bool UseTLS { get; set; }
