@@ -297,15 +297,14 @@ Malware is dangerous - USE THIS TOOL AT YOUR OWN RISK.
             if (virustotal == true)
             {
                 // An empty key means neither -a nor a file supplied one; only the first line of
-                // virustotal.api is read, and an empty file makes ReadLine return null and Trim
-                // throw.
+                // virustotal.api is read, and an empty file is reported like a missing one.
                 if (apikey == "")
                 {
                     try
                     {
                         using (StreamReader reader = new StreamReader("virustotal.api"))
                         {
-                            apikey = reader.ReadLine().Trim();
+                            apikey = reader.ReadLine()?.Trim() ?? throw new FileNotFoundException("virustotal.api is empty.");
                         }
                     }
                     catch (FileNotFoundException)
