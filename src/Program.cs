@@ -374,10 +374,10 @@ Malware is dangerous - USE THIS TOOL AT YOUR OWN RISK.
                 // a single download names the zip after itself unless a filename was given
                 if (filename == "sample" && args_query.Count == 1)
                 {
-                    // This parse sits outside the per-URI try, so a single malformed URI throws
-                    // UriFormatException here rather than being logged and skipped.
-                    Uri firsturl = new Uri(args_query[0]);
-                    filename = Path.GetFileName(firsturl.LocalPath);
+                    // A single malformed URI keeps the default name; the loop below logs and
+                    // skips it.
+                    if (Uri.TryCreate(args_query[0], UriKind.Absolute, out Uri firsturl))
+                        filename = Path.GetFileName(firsturl.LocalPath);
                 }
                 // The ".zip" suffix is appended before the existence check, so a second run on the
                 // same URI yields e.g. "trojan.exe(1).zip" instead of overwriting
