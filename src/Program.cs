@@ -397,6 +397,7 @@ Malware is dangerous - USE THIS TOOL AT YOUR OWN RISK.
                         // The password must be set before the first PutNextEntry so that every
                         // entry, including the hash list and log, is encrypted.
                         zipstream.Password = password;
+                        List<string> entrynames = nolog ? new List<string>() : new List<string> { "md5sum.txt", "log.txt" };
 
                         foreach (string urlstr in args_query)
                         {
@@ -426,9 +427,12 @@ Malware is dangerous - USE THIS TOOL AT YOUR OWN RISK.
                                 inputstream.Read(filebytes, 0, filebytes.Length);
                                 Log($"md5sum: {CalcMD5(filebytes)} *{filename2}");
 
-                                // Entries are named only by the last path segment, so two URIs
-                                // ending in the same file name produce duplicate entry names in
-                                // one archive.
+                                // Entries are named by the last path segment; a name already in
+                                // the archive gets a "(n)" suffix, as GetSafeFilename does on disk.
+                                string entryname = filename2;
+                                for (int n = 1; entrynames.Contains(entryname); n++)
+                                    entryname = $"{Path.GetFileNameWithoutExtension(filename2)}({n}){Path.GetExtension(filename2)}";
+                                entrynames.Add(filename2 = entryname);
                                 zipstream.PutNextEntry(new ZipEntry(filename2));
                                 Log($"Adding file to zip: {filename2}");
                                 zipstream.Write(filebytes, 0, filebytes.Length);
