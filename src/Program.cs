@@ -451,11 +451,11 @@ Malware is dangerous - USE THIS TOOL AT YOUR OWN RISK.
                         {
                             // The "log.txt" entry is announced here, before it exists, so the
                             // announcement itself is part of the log text stored in that entry.
-                            Log($"Adding file to zip: {"md5sum.txt"}");
+                            Log("Adding file to zip: md5sum.txt");
                             zipstream.PutNextEntry(new ZipEntry("md5sum.txt"));
                             byte[] md5bytes = Encoding.ASCII.GetBytes(md5text);
                             zipstream.Write(md5bytes, 0, md5bytes.Length);
-                            Log($"Adding file to zip: {"log.txt"}");
+                            Log("Adding file to zip: log.txt");
                         }
 
                         Log($"Writing \"{filename}\" to disk.");
